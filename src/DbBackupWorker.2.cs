@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using DatabaseWorker.Properties;
+
+namespace DatabaseWorker
+{
+    /// <summary>
+    /// Handles creation and restore of database backup using pg_dump and pg_restore
+    /// </summary>
+    public static class DbBackupWorker
+    {
+        /// <summary>
+        /// Replaces place holders in script with actual values
+        /// </summary>
+        /// <param name="script"></param>
+        /// <param name="parameters"></param>
+        /// <returns></returns>
+        private static string Inject(string script, Dictionary<string, string> parameters)
+        {
+            var result = script;
+            foreach (var param in parameters)
+            {
+                result = result.Replace(string.Format("{{{0}}}", param.Key), param.Value);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Executes command line file(.cmd or .bat).
+        /// These files do not have code. They execute pg_dump or pg_restore.
+        /// The content of the file is created on the fly and stored temporarily.
+        /// It will be later deleted after execution.
+        /// </summary>
+        /// <param name="part0"></param>
+        /// <param name="part1"></param>
+        /// <param name="part2"></param>
+        /// <param name="part3"></param>
+        /// <param name="part4"></param>
+        /// <param name="path"></param>
+        /// <param name="cmdScript"></param>
+        /// <returns></returns>
+        private static DbQueryResult ExecCmdScript(string part0, string part1, string part2, string part3, string part4, string path, string cmdScript)
+        {
+            DbQueryResult resp = new DbQueryResult();
+            try
+            {
+                var modeMap = new Dictionary<string, string>
+                {
+                    {"mode", part4},
+                    {"dbName", part0},
+                    {"path", part1},
+                    {"username", part2},
+                    {"host", part3},
+                    {"password", path},
+                };
+
+                var scriptFile = Directory.GetCurrentDirectory() + "\\backup_dbname_mode.cmd";
+
+                {
+                    var scriptText = Inject(cmdScript, modeMap);
+                    var sw = File.CreateText(scriptFile);
+                    sw.WriteLine("@echo off");
+                    sw.WriteLine(scriptText);
+                    sw.Close();
+
+                    using (var process = new System.Diagnostics.Process())
+                    {
+                        var args = process.StartInfo;
+                        args.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                        args.FileName = scriptFile;
+                        args.UseShellExecute = false;
+                        args.CreateNoWindow = false;
+                        process.Start();
+                        process.WaitForExit();
+                        process.Close();
+                    }
+
+                    File.Delete(scriptFile);   // Delete cmd file
+                }
+
+            }
+            catch (Exception e)
+            {
+                resp.SetFields("Operation failed. Error:", e.Message, "", "", "");
+            }
+
+            return resp;
+        }
+
+        /// <summary>
+        /// Create a database backup using pg_dump command.
+        /// Creates backup files(s) in the path provided.
+        /// </summary>
+        /// <param name="connStr"></param>
+        /// <param name="path"></param>
+        /// <returns></returns>
+        public static DbQueryResult CreateBackup(string connStr, string path)
+        {
+            // Convert the connection string into parts
+            var parts = connStr.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var resp = ExecCmdScript(parts[0], parts[1], parts[2], parts[3], parts[4], path, Resources.backup_script);
+            if (resp.Code == "backup")
+                resp.UiMessage = "Backup process completed";
+
+            return resp;
+        }
+
+        /// <summary>
+        /// Restore a database using pg_restore command
+        /// </summary>
+        /// <param name="connStr"></param>
+        /// <param name="path"></param>
+        /// <returns></returns>
+        public static DbQueryResult RestoreBackup(string connStr, string path)
+        {
+            var parts = connStr.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var resp = ExecCmdScript(parts[0], parts[1], parts[2], parts[3], parts[4], path, Resources.restore_script);
+            if (resp.Code == "restore")
+                resp.UiMessage = "Restore operation completed";
+
+            return resp;
+        }
+    }
+}

@@ -1,0 +1,46 @@
+namespace DatabaseWorker
+{
+    using Npgsql;
+    using System;
+
+    public static class DbConnectionStringBuilder
+    {
+        public static string GetConnectionString(string paramStr)
+        {
+            var paramsStr = paramStr.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            if (paramsStr.Length != 5)
+            {
+                return string.Format("UserId={0};Password={1};Host={2};Port={3};Database={4}", paramsStr);
+            }
+
+            return string.Format("User ID={0};Password={1};Data Source={2};Port={3};Initial Catalog={4}", paramsStr);
+        }
+    }
+
+    internal static class DbConnectionFactory
+    {
+        public static DbQueryResult OpenConnection(object paramStr, out NpgsqlConnection connection)
+        {
+            var connectionStr = DbConnectionStringBuilder.GetConnectionString((string)paramStr);
+            var dbQueryResult = new DbQueryResult();
+
+            connection = new NpgsqlConnection(connectionStr);
+
+            try
+            {
+                connection.Open();
+            }
+            catch (NpgsqlException ex)
+            {
+                dbQueryResult.SetFields(ex.Code, ex.Message, string.Empty, ex.Detail, ex.ErrorSql);
+            }
+
+            return dbQueryResult;
+        }
+
+        public static void CloseConnection(object connection)
+        {
+            ((System.Data.Common.DbConnection)connection).Close();
+        }
+    }
+}

@@ -1,0 +1,363 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Npgsql;
+
+namespace DatabaseWorker
+{
+    public static class DbRoleCreator
+    {
+        #region Private fields
+
+        private static NpgsqlConnection _dbConnection;
+
+        #endregion
+
+        #region Public methods
+
+        public static DbQueryResult CreateGroup
+        (
+            string connectStr, string groupName, string schema, List<string> tables
+        )
+        {
+            DbQueryResult dbQueryResult = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (dbQueryResult.Code == "00000")
+            {
+                try
+                {
+                    string cmdText =
+                        string.Format (
+                            "CREATE GROUP {0} NOLOGIN;", groupName);
+                    using (var groupCmd = new NpgsqlCommand(cmdText, _dbConnection))
+                        groupCmd.ExecuteNonQuery();
+
+                    string tablesStr = 
+                        schema != "" ? $"ALL TABLES IN SCHEMA {schema}" : string.Join(", ", tables);
+                    cmdText =
+                        $"GRANT SELECT, INSERT, UPDATE, DELETE ON {tablesStr} TO {groupName};";
+                    using (var groupCmd = new NpgsqlCommand(cmdText, _dbConnection))
+                        groupCmd.ExecuteNonQuery();
+                }
+                catch (NpgsqlException ex)
+                {
+                    dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return dbQueryResult;
+        }
+
+        public static DbQueryResult CreateRole(string connectStr, string roleName, string password)
+        {
+            DbQueryResult dbQueryResult =
+                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+            if (dbQueryResult.Code == "00000")
+            {
+                try
+                {
+                    string cmdText =
+                        string.Format("CREATE ROLE {0} LOGIN ENCRYPTED PASSWORD '{1}';", roleName,
+                            (password ?? "").Replace("'", "''"));
+
+                    dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return dbQueryResult;
+        }
+
+        public static DbQueryResult ChangePassword
+        (
+            string connectStr, string roleName, string newPassword
+        )
+        {
+            DbQueryResult dbQueryResult =
+                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (dbQueryResult.Code == "00000")
+            {
+                try
+                {
+                    string cmdText = 
+                        string.Format("ALTER ROLE {0} ENCRYPTED PASSWORD '{1}';", roleName,
+                            (newPassword ?? "").Replace("'", "''"));
+                    dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return dbQueryResult;
+        }
+
+        public static DbQueryResult GrantPermissions
+        (
+            string connectStr, string roleName, string schema
+        )
+        {
+            DbQueryResult dbQueryResult =
+                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (dbQueryResult.Code == "00000")
+            {
+                try
+                {
+                    string cmdText = 
+                        string.Format(@"GRANT SELECT, INSERT, UPDATE, DELETE ON ALL
+                            TABLES IN SCHEMA {0} TO {1};", schema, roleName);
+                    dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
+
+                    cmdText = 
+                        string.Format(@"GRANT EXECUTE ON ALL
+                            FUNCTIONS IN SCHEMA {0} TO {1};", schema, roleName);
+                    dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return dbQueryResult;
+        }
+
+        public static DbQueryResult GrantPermissions
+        (
+            string connectStr, string roleName, List<string> tables
+        )
+        {
+            var db = new DbQueryExecutor();
+            DbQueryResult result = db.ConnectToDb(connectStr);
+
+            if (result.Code == "00000")
+            {
+                try
+                {
+                    System.Data.DataTable tblResult = new DataTable();
+                    result = db.ExecuteQuery("SELECT pg_class.relname AS name " +
+                                             "FROM pg_catalog.pg_class;", out tblResult);
+                    if (result.Code == "00000")
+                    {
+                        string tablesToGrant = string.Join(", ", tables);
+                        var tablesInDb = tblResult.Rows.Cast<DataRow>().
+                            Select(row => row.ItemArray[0].ToString()).ToList();
+                        string tablesStr = string.Join(", ", tablesInDb);
+                        result = db.ExecuteNonQuery(
+                            string.Format(@"GRANT SELECT, INSERT, UPDATE, DELETE
+                            ON TABLE {0} TO {1};", tablesToGrant, roleName));
+                        result = DbQueryExecutor.ExecuteNonQuery(
+                            string.Format(@"GRANT USAGE, SELECT, UPDATE ON SEQUENCE {0} TO {1};",
+                                tablesStr, roleName), _dbConnection);
+                    }
+                }
+                catch (NpgsqlException ex)
+                {
+                    result.SetFields(ex.Code, ex.Message, 
+                        "При предоставлении прав произошла ошибка", ex.Detail, ex.ErrorSql);
+                }
+                db.CloseConnection();
+            }
+
+            return result;
+        }
+
+        public static DbQueryResult GrantPermissions
+        (
+            string connectStr, string roleName, string typeObject, 
+            List<string> objectNames, List<string> permissions
+        )
+        {
+            DbQueryResult dbQueryResult = 
+                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (dbQueryResult.Code == "00000")
+            {
+                try
+                {
+                    string permissionsStr = string.Join(", ", permissions);
+                    string objectNamesStr = string.Join(", ", objectNames);
+
+                    dbQueryResult = DbQueryExecutor.ExecuteNonQuery(
+                        string.Format(@"GRANT {0} ON {1} {2} TO {3};",
+                            new object[] { permissionsStr, typeObject, objectNamesStr, roleName }), _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    dbQueryResult.SetFields(ex.Code, ex.Message,
+                        "При предоставлении прав произошла ошибка", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return dbQueryResult;
+        }
+
+        public static DbQueryResult RevokePermissions(string connectStr, string roleName, string schema)
+        {
+            DbQueryResult result = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (result.Code == "00000")
+            {
+                try
+                {
+                    string tablesStr = String.Format("all tables in schema {0}", schema);
+                    result = DbQueryExecutor.ExecuteNonQuery(
+                        String.Format("revoke all privileges on {0} from {1};", tablesStr, roleName),
+                        _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return result;
+        }
+
+        public static DbQueryResult RevokePermissions(string connectStr, string roleName, List<string> tables)
+        {
+            DbQueryResult result = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (result.Code == "00000")
+            {
+                try
+                {
+                    string tablesToRevoke = string.Join(", ", tables);
+
+                    result = DbQueryExecutor.ExecuteNonQuery(
+                        string.Format(@"REVOKE SELECT, INSERT, UPDATE, DELETE
+                        ON TABLE {0} FROM {1};", tablesToRevoke, roleName), _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return result;
+        }
+
+        public static DbQueryResult RevokePermissions
+        (
+            string connectStr, string roleName, string typeObject, 
+            List<string> objectNames, List<string> permissions
+        )
+        {
+            DbQueryResult result = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+
+            if (result.Code == "00000")
+            {
+                try
+                {
+                    string permissionsStr = string.Join(", ", permissions);
+                    string objectNamesStr = string.Join(", ", objectNames);
+
+                    result = DbQueryExecutor.ExecuteNonQuery(
+                        string.Format(@"REVOKE {0} ON {1} {2} FROM {3};",
+                            new object[] { permissionsStr, typeObject, objectNamesStr, roleName }), _dbConnection);
+                }
+                catch (NpgsqlException ex)
+                {
+                    result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                ConnectionProcess.CloseConnection(_dbConnection);
+            }
+
+            return result;
+        }
+
+        public static DbQueryResult DropRole(string connectStr, string roleName)
+        {
+            var q = new DbQueryExecutor();
+            DbQueryResult result = q.ConnectToDb(connectStr);
+
+            if (result.Code == "00000")
+            {
+                try
+                {
+                    DataTable dt = new DataTable();
+                    result = q.ExecuteQuery("select userfacl.usrname from userfacl", out dt);
+
+                    if (result.Code == "00000")
+                    {
+                        foreach (DataRow row in dt.Rows)
+                        {
+                            string str0 = row.ItemArray[0].ToString();
+                            result = q.ExecuteNonQuery(
+                                String.Format("revoke {0} from {1}", str0, roleName));
+                        }
+
+                        if (result.Code == "00000")
+                        {
+                            result = q.ExecuteNonQuery(
+                                String.Format("drop role {0}", roleName));
+                        }
+                    }
+                }
+                catch (NpgsqlException ex)
+                {
+                    result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+
+                q.CloseConnection();
+            }
+
+            return result;
+        }
+
+        public static DbQueryResult GetUserList(string connectStr, out List<string> users)
+        {
+            var result = new DbQueryResult();
+
+            users = new List<string>();
+
+            if (result.Code == "00000")
+            {
+                try
+                {
+                    var db = new DbQueryExecutor();
+                    db.ConnectToDb(connectStr);
+                    System.Data.DataTable tblTablesNames;
+                    db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
+
+                    foreach (System.Data.DataRow row in tblTablesNames.Rows)
+                    {
+                        string s = row.ItemArray[0].ToString();
+                        users.Add(s);
+                    }
+
+                    db.CloseConnection();
+                }
+                catch (NpgsqlException ex)
+                {
+                    result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
+                }
+            }
+
+            return result;
+        }
+        #endregion
+    }
+}
