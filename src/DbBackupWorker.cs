@@ -100,7 +100,7 @@ namespace DatabaseWorker
             // Convert the connection string into parts
             var parts = connStr.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             var resp = ExecCmdScript(parts[0], parts[1], parts[2], parts[3], parts[4], path, Resources.backup_script);
-            if (resp.Code == "backup")
+            if (resp.Code == CodeType.COMMON.SUCCESS)
                 resp.UiMessage = "Backup process completed";
 
             return resp;
@@ -116,7 +116,7 @@ namespace DatabaseWorker
         {
             var parts = connStr.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             var resp = ExecCmdScript(parts[0], parts[1], parts[2], parts[3], parts[4], path, Resources.restore_script);
-            if (resp.Code == "restore")
+            if (resp.Code == CodeType.COMMON.SUCCESS)
                 resp.UiMessage = "Restore operation completed";
 
             return resp;

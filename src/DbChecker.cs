@@ -213,11 +213,11 @@ namespace DatabaseWorker
             XmlDocument doc = new XmlDocument();
             doc.Load(dbFile);
             DbQueryResult queryResult = new DbCreator().CreateDatabase(connectString, dbName, owner, doc.DocumentElement);
-            if (queryResult.Code != "0" && queryResult.Code != "42P04")
+            if (queryResult.Code != CodeType.COMMON.SUCCESS && queryResult.Code != "42P04")
                 return queryResult;
             string dbConnectString = string.Format("{0};Database={1}", connectString, dbName);
-            queryResult = DbConnector.OpenConnection(dbConnectString, out connect);
-            if (queryResult.Code != "0")
+            queryResult = DbConnectionFactory.OpenConnection(dbConnectString, out connect);
+            if (queryResult.Code != CodeType.COMMON.SUCCESS)
                 return queryResult;
             try
             {
@@ -250,11 +250,11 @@ namespace DatabaseWorker
                         queryExecutor.CloseConnection();
                         created.Add(true);
                     }
-                    if (queryResult.Code != "0")
+                    if (queryResult.Code != CodeType.COMMON.SUCCESS)
                         break;
                 }
                 existingTables = GetTables();
-                if (queryResult.Code == "0")
+                if (queryResult.Code == CodeType.COMMON.SUCCESS)
                 {
                     foreach (XmlNode node in tableNodes)
                     {
@@ -277,7 +277,7 @@ namespace DatabaseWorker
             {
                 queryResult.SetFields(nex.Code, nex.Message, "DB error", nex.Detail, nex.ErrorSql);
             }
-            DbConnector.CloseConnection(connect);
+            DbConnectionFactory.CloseConnection(connect);
             return queryResult;
         }
 
@@ -291,7 +291,7 @@ namespace DatabaseWorker
         {
             DbQueryExecutor queryExecutor = new DbQueryExecutor();
             DbQueryResult queryResult = queryExecutor.ConnectToDb(connectString);
-            if (queryResult.Code != "0")
+            if (queryResult.Code != CodeType.COMMON.SUCCESS)
                 return queryResult;
             string[] queries = File.ReadAllText(queryFile)
             .Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);

@@ -13,7 +13,7 @@ namespace DatabaseWorker
                 return string.Format("UserId={0};Password={1};Host={2};Port={3};Database={4}", paramsStr);
             }
 
-            return string.Format("User ID={0};Password={1};Data Source={2};Port={3};Initial Catalog={4}", paramsStr);
+            return string.Format("User ID={0};Password={1};Host={2};Port={3};Database={4}", paramsStr);
         }
     }
 

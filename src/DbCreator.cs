@@ -23,8 +23,8 @@ namespace DatabaseWorker
         public DbQueryResult CreateDatabase(string connectString, string dbName, string owner, XmlElement xmlElement)
         {
             DbQueryResult result;
-            result = Executer.NoTable(connectString, out _connection);
-            if (result.Code == "SUCCESS_CODE")
+            result = DbConnectionFactory.OpenConnection(connectString, out _connection);
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {

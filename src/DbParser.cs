@@ -66,11 +66,11 @@ namespace DatabaseWorker
         {
             // The connection goes into the shared static field, so calls overlapping on separate
             // threads would replace each other's connection.
-            var result = ConnectionManager.Instance().CreateConnection(connectionString, out _connection);
+            var result = DbConnectionFactory.OpenConnection(connectionString, out _connection);
             htValues = new Hashtable();
 
             // If the connection fails, htValues is still returned as an empty table, never null.
-            if (result.Code != "OK")
+            if (result.Code != CodeType.COMMON.SUCCESS)
                 return result;
 
             try

@@ -21,7 +21,7 @@ namespace DatabaseWorker
             string connectStr, string groupName, string schema, List<string> tables
         )
         {
-            DbQueryResult dbQueryResult = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+            DbQueryResult dbQueryResult = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (dbQueryResult.Code == "00000")
             {
@@ -45,7 +45,7 @@ namespace DatabaseWorker
                     dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return dbQueryResult;
@@ -54,7 +54,7 @@ namespace DatabaseWorker
         public static DbQueryResult CreateRole(string connectStr, string roleName, string password)
         {
             DbQueryResult dbQueryResult =
-                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+                DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
             if (dbQueryResult.Code == "00000")
             {
                 try
@@ -70,7 +70,7 @@ namespace DatabaseWorker
                     dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return dbQueryResult;
@@ -82,7 +82,7 @@ namespace DatabaseWorker
         )
         {
             DbQueryResult dbQueryResult =
-                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+                DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (dbQueryResult.Code == "00000")
             {
@@ -98,7 +98,7 @@ namespace DatabaseWorker
                     dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return dbQueryResult;
@@ -110,7 +110,7 @@ namespace DatabaseWorker
         )
         {
             DbQueryResult dbQueryResult =
-                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+                DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (dbQueryResult.Code == "00000")
             {
@@ -131,7 +131,7 @@ namespace DatabaseWorker
                     dbQueryResult.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return dbQueryResult;
@@ -184,7 +184,7 @@ namespace DatabaseWorker
         )
         {
             DbQueryResult dbQueryResult = 
-                ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+                DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (dbQueryResult.Code == "00000")
             {
@@ -203,7 +203,7 @@ namespace DatabaseWorker
                         "При предоставлении прав произошла ошибка", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return dbQueryResult;
@@ -211,7 +211,7 @@ namespace DatabaseWorker
 
         public static DbQueryResult RevokePermissions(string connectStr, string roleName, string schema)
         {
-            DbQueryResult result = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+            DbQueryResult result = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (result.Code == "00000")
             {
@@ -227,7 +227,7 @@ namespace DatabaseWorker
                     result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return result;
@@ -235,7 +235,7 @@ namespace DatabaseWorker
 
         public static DbQueryResult RevokePermissions(string connectStr, string roleName, List<string> tables)
         {
-            DbQueryResult result = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+            DbQueryResult result = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (result.Code == "00000")
             {
@@ -252,7 +252,7 @@ namespace DatabaseWorker
                     result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return result;
@@ -264,7 +264,7 @@ namespace DatabaseWorker
             List<string> objectNames, List<string> permissions
         )
         {
-            DbQueryResult result = ConnectionProcess.ConnectToDb(connectStr, out _dbConnection);
+            DbQueryResult result = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
             if (result.Code == "00000")
             {
@@ -282,7 +282,7 @@ namespace DatabaseWorker
                     result.SetFields(ex.Code, ex.Message, "", ex.Detail, ex.ErrorSql);
                 }
 
-                ConnectionProcess.CloseConnection(_dbConnection);
+                DbConnectionFactory.CloseConnection(_dbConnection);
             }
 
             return result;
