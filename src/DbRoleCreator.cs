@@ -161,9 +161,9 @@ namespace DatabaseWorker
                         result = db.ExecuteNonQuery(
                             string.Format(@"GRANT SELECT, INSERT, UPDATE, DELETE
                             ON TABLE {0} TO {1};", tablesToGrant, roleName));
-                        result = DbQueryExecutor.ExecuteNonQuery(
+                        result = db.ExecuteNonQuery(
                             string.Format(@"GRANT USAGE, SELECT, UPDATE ON SEQUENCE {0} TO {1};",
-                                tablesStr, roleName), _dbConnection);
+                                tablesStr, roleName));
                     }
                 }
                 catch (NpgsqlException ex)
