@@ -52,8 +52,8 @@ namespace DatabaseWorker
 
         public override string ToString()
         {
-            // For example, id, varchar(50) and not nullable gives "id - varchar(50)  not null".
-            return String.Format("{0} - {1} {2}", AttributeName, FullDataType, ((!IsNullable) ? " not null" : ""));
+            // For example, id, varchar(50) and not nullable gives "id varchar(50) not null".
+            return String.Format("{0} {1}{2}", AttributeName, FullDataType, ((!IsNullable) ? " not null" : ""));
         }
     }
 }

@@ -51,12 +51,14 @@ namespace DatabaseWorker
             List<XmlNode> uniqueKeyNodes = new List<XmlNode>();
             List<XmlNode> keyNodes = new List<XmlNode>();
 
-            XmlNodeList attributesNodes = table.SelectNodes("xs:complexType");
-            XmlNode constraints = table.SelectSingleNode("xs:sequence");
+            XmlNamespaceManager namespaces = new XmlNamespaceManager(table.OwnerDocument.NameTable);
+            namespaces.AddNamespace("xs", table.GetNamespaceOfPrefix("xs"));
+            XmlNodeList attributesNodes = table.SelectNodes("xs:complexType", namespaces);
+            XmlNode constraints = table.SelectSingleNode("xs:sequence", namespaces);
 
             if (constraints != null)
             {
-                XmlNodeList constraintList = constraints.SelectNodes("xs:element");
+                XmlNodeList constraintList = constraints.SelectNodes("xs:element", namespaces);
                 if (constraintList != null)
                 {
                     constraintNodes.AddRange(constraintList.Cast<XmlNode>());
@@ -120,7 +122,7 @@ namespace DatabaseWorker
 
             if (name == "UniqueKey")
             {
-                str += $"\t\t\tFOREIGN KEY({Name}.{o.Attributes["value"].Value}) REFERENCES {o.Attributes["refername"].Value}({o.Attributes["referattr"].Value}) ON DELETE {o.Attributes["ondelete"].Value} ON UPDATE {o.Attributes["onupdate"].Value}";
+                str += $"\t\t\tFOREIGN KEY({o.Attributes["value"].Value}) REFERENCES {o.Attributes["refername"].Value}({o.Attributes["referattr"].Value}) ON DELETE {o.Attributes["ondelete"].Value} ON UPDATE {o.Attributes["onupdate"].Value}";
             }
             else if (name == "Key")
             {
@@ -142,7 +144,7 @@ namespace DatabaseWorker
 
             if (constraintName == "uniquekey")
             {
-                str += $@"			FOREIGN KEY({Name}.{splitted[2]}) REFERENCES {splitted[1]}({splitted[3]})
+                str += $@"			FOREIGN KEY({splitted[2]}) REFERENCES {splitted[1]}({splitted[3]})
                  ON DELETE {splitted[4]}
                  ON UPDATE {splitted[5]}";
             }
@@ -160,9 +162,9 @@ namespace DatabaseWorker
             string res;
             int id;
 
-            res = "CREATE IF NOT EXISTS TABLE "+this.Name+"(";
+            res = "CREATE TABLE IF NOT EXISTS "+this.Name+"(";
             id = -1;
-            // Each column gets a trailing ",\n", so with no primary key the text ends in ",\n);".
+            // Each column gets a trailing ",\n"; with no primary key the last one is trimmed before ");".
             this.Attributes.ForEach(ate =>
             {
                 if (ate.IsPrimaryKey)
@@ -175,10 +177,10 @@ namespace DatabaseWorker
 
             if (id >= 0)
             {
-                res += $"\t\t\tPRIMARY KEY({this.Name}.{this.Attributes[id].AttributeName})";
+                res += $"\t\t\tPRIMARY KEY({this.Attributes[id].AttributeName})";
             }
 
-            res += ");\n";
+            res = res.TrimEnd(',', '\n') + ");\n";
             return res;
         }
 
