@@ -85,7 +85,7 @@ namespace DatabaseWorker
                         {
                             queryResult = CreateDatabase(connectString, dbPath, dbName, owner, hstable);
                         }
-                        queryResult = UpdateDbStructure(string.Format(@"{0}.sql", connectString, dbName), queryfile);
+                        queryResult = UpdateDbStructure(string.Format("{0};Database={1}", connectString, dbName), queryfile);
                         DbCreator.SetDbVersion(dbName, docVersion, connectString);
                     }
                     queryResult = CreateDatabase(connectString, dbfile, dbName, owner, hstable);
@@ -102,6 +102,7 @@ namespace DatabaseWorker
             catch (DirectoryNotFoundException dirEx)
             {
                 queryResult.SetFields("3", dirEx.Message, "directory not found", "", "");
+                return queryResult;
             }
             string[] dirs = Directory.GetDirectories(path);
             for (int i = 0; i < dirs.Length; i++)
@@ -227,7 +228,7 @@ namespace DatabaseWorker
                 foreach (XmlNode node in tableNodes)
                 {
                     DbTable table = new DbTable(node);
-                    if (existingTables.IndexOf(node.Attributes["Name"].Value) > -1)
+                    if (existingTables.IndexOf(node.Attributes["name"].Value) > -1)
                     {
                         queryResult = CheckTable(table);
                         created.Add(false);
@@ -240,7 +241,7 @@ namespace DatabaseWorker
                         }
                         List<string> columns = table.Attributes.Where(attribute => !attribute.IsPrimaryKey).ToList()
                             .Select(attr => attr.AttributeName).ToList();
-                        List<List<string>> rows = tables[node.Attributes["Name"].Value] as List<List<string>>;
+                        List<List<string>> rows = tables[node.Attributes["name"].Value] as List<List<string>>;
                         DbQueryExecutor queryExecutor = new DbQueryExecutor();
                         queryExecutor.ConnectToDb(dbConnectString);
                         if (rows != null && rows.Count > 0)
@@ -253,13 +254,12 @@ namespace DatabaseWorker
                     if (queryResult.Code != CodeType.COMMON.SUCCESS)
                         break;
                 }
-                existingTables = GetTables();
                 if (queryResult.Code == CodeType.COMMON.SUCCESS)
                 {
+                    int index = 0;
                     foreach (XmlNode node in tableNodes)
                     {
-                        int index = existingTables.IndexOf(node.Attributes["Name"].Value);
-                        if (created[index])
+                        if (created[index++])
                         {
                             DbTable table = new DbTable(node);
                             foreach (string constraint in table.Constraints)

@@ -69,6 +69,7 @@ namespace DatabaseWorker
                         /// Copy the version of all tables from the template attribute
                         /// to the created database.
                         object dbTemplateName = (xmlElement.Attributes["template"].Value);
+                        _connection.ChangeDatabase(dbName);
                         SetDbVersion(paramsArray[0].ToString(), dbTemplateName.ToString(), _connection);
                     }
                 }
