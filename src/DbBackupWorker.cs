@@ -47,12 +47,12 @@ namespace DatabaseWorker
             {
                 var modeMap = new Dictionary<string, string>
                 {
-                    {"mode", part4},
-                    {"dbName", part0},
-                    {"path", part1},
-                    {"username", part2},
-                    {"host", part3},
-                    {"password", path},
+                    {"port", part3},
+                    {"dbName", part4},
+                    {"path", path},
+                    {"username", part0},
+                    {"host", part2},
+                    {"password", part1},
                 };
 
                 var scriptFile = Directory.GetCurrentDirectory() + "\\backup_dbname_mode.cmd";
