@@ -85,8 +85,7 @@ namespace DatabaseWorker
                 }
             });
 
-            // When the node has no attributes, Name stays null and the constraint text built below
-            // contains an empty table name.
+            // When the node has no attributes, Name stays null.
             if (table.Attributes != null)
             {
                 Name = table.Attributes["name"].Value;
