@@ -18,9 +18,8 @@ namespace DatabaseWorker
 
         public static DbAttribute CreateFromString(string paramStr)
         {
-            // Empty entries are dropped, so all five fields must be non-empty. With
-            // "id|int||true|false" only four entries remain, and reading the fifth throws.
-            string[] arrStr = paramStr.Split(new Char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            // Empty entries are kept, so "id|int||true|false" gives an empty MaxLen.
+            string[] arrStr = paramStr.Split(new Char[] { '|' }, StringSplitOptions.None);
             DbAttribute dbAttr = new DbAttribute();
             dbAttr.AttributeName = arrStr[0].ToLower();
             dbAttr.DataType = arrStr[1].ToLower();

@@ -73,6 +73,8 @@ namespace DatabaseWorker
                         args.CreateNoWindow = false;
                         process.Start();
                         process.WaitForExit();
+                        if (process.ExitCode != 0)
+                            resp.SetFields("Operation failed. Error:", string.Format("exit code {0}", process.ExitCode), "", "", "");
                         process.Close();
                     }
 

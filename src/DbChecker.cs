@@ -61,7 +61,7 @@ namespace DatabaseWorker
                     {
                         DataTable table = new DataTable();
                         using (var conn = new NpgsqlConnection(
-                            DbConnectionStringBuilder.GetConnectionString(connectString))) // builds new connection to check db version
+                            DbConnectionStringBuilder.GetConnectionString(string.Format("{0};Database={1}", connectString, dbName)))) // builds new connection to check db version
                         using (var adapter = new NpgsqlDataAdapter(string.Format("select db_version from db_version", dbName), conn))
                         {
                             adapter.Fill(table);
@@ -85,10 +85,15 @@ namespace DatabaseWorker
                         {
                             queryResult = CreateDatabase(connectString, dbPath, dbName, owner, hstable);
                         }
-                        queryResult = UpdateDbStructure(string.Format("{0};Database={1}", connectString, dbName), queryfile);
+                        if (queryResult.Code == CodeType.COMMON.SUCCESS)
+                            queryResult = UpdateDbStructure(string.Format("{0};Database={1}", connectString, dbName), queryfile);
+                        if (queryResult.Code != CodeType.COMMON.SUCCESS)
+                            break;
                         DbCreator.SetDbVersion(dbName, docVersion, connectString);
                     }
                     queryResult = CreateDatabase(connectString, dbfile, dbName, owner, hstable);
+                    if (queryResult.Code != CodeType.COMMON.SUCCESS)
+                        break;
                 }
             }
             catch (NpgsqlException nex)
@@ -104,7 +109,7 @@ namespace DatabaseWorker
                 queryResult.SetFields("3", dirEx.Message, "directory not found", "", "");
                 return queryResult;
             }
-            string[] dirs = Directory.GetDirectories(path);
+            string[] dirs = Directory.GetDirectories(path).Where(dir => File.Exists(dir + ".zip")).ToArray();
             for (int i = 0; i < dirs.Length; i++)
             {
                 //remove database folder
@@ -126,7 +131,9 @@ namespace DatabaseWorker
             DbQueryResult queryResult = new DbQueryResult();
             try
             {
-                using (NpgsqlCommand cmd = new NpgsqlCommand("select * from " + o.Name, connect))
+                using (NpgsqlCommand cmd = new NpgsqlCommand("select column_name, is_nullable, udt_name, character_maximum_length, null, numeric_precision " +
+                    "from information_schema.columns where table_schema = current_schema() and table_name = @tableName", connect)
+                    { Parameters = { new NpgsqlParameter("tableName", o.Name) } })
                 using (NpgsqlDataReader reader = cmd.ExecuteReader())
                 {
                     List<string> attrInDb = new List<string>();

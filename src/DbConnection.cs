@@ -2,6 +2,7 @@ namespace DatabaseWorker
 {
     using Npgsql;
     using System;
+    using System.Linq;
 
     public static class DbConnectionStringBuilder
     {
@@ -10,7 +11,8 @@ namespace DatabaseWorker
             var paramsStr = paramStr.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             if (paramsStr.Length != 5)
             {
-                return string.Format("UserId={0};Password={1};Host={2};Port={3};Database={4}", paramsStr);
+                // Parts after the fifth, such as "Database=name", follow the list's own and win over them.
+                return string.Format("UserId={0};Password={1};Host={2};Port={3};Database={4};", paramsStr) + string.Join(";", paramsStr.Skip(5));
             }
 
             return string.Format("User ID={0};Password={1};Host={2};Port={3};Database={4}", paramsStr);

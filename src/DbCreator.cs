@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Xml;
 using Npgsql;
+using NpgsqlTypes;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -61,7 +63,7 @@ namespace DatabaseWorker
                         formatArgs[1] = owner == null ? null : owner.Replace("\"", "\"\"");
 
                         /// Creating database with needed params
-                        using (var command = new NpgsqlCommand(string.Format("CREATE DATABASE \"{0}\" WITH OWNER = \"{1}\" {2}", formatArgs), _connection))
+                        using (var command = new NpgsqlCommand(string.Format("CREATE DATABASE \"{0}\" WITH OWNER = \"{1}\" {2}", formatArgs[0], formatArgs[1], string.Join(" ", formatArgs.Skip(2))), _connection))
                         {
                             command.ExecuteNonQuery();
                         }
@@ -77,6 +79,8 @@ namespace DatabaseWorker
                 {
                     result.SetFields(ex.Code, ex.Message, "CREATE_DATABASE_ERROR", ex.Detail, ex.ErrorSql);
                 }
+
+                DbConnectionFactory.CloseConnection(_connection);
             }
 
             return result;
@@ -90,8 +94,9 @@ namespace DatabaseWorker
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SetDbVersion(string dbName, string version, NpgsqlConnection connection)
         {
-            using (var command = new NpgsqlCommand(string.Format("UPDATE \"{0}\".public.\"Tables\" SET \"Version\" = {1}", dbName == null ? null : dbName.Replace("\"", "\"\""), version), connection))
+            using (var command = new NpgsqlCommand(string.Format("UPDATE \"{0}\".public.\"Tables\" SET \"Version\" = @version", dbName == null ? null : dbName.Replace("\"", "\"\"")), connection))
             {
+                command.Parameters.AddWithValue("version", NpgsqlDbType.Unknown, version);
                 command.ExecuteNonQuery();
             }
         }
@@ -99,12 +104,13 @@ namespace DatabaseWorker
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SetDbVersion(string dbName, string version, string connectStr)
         {
-            string cmdText = string.Format("UPDATE \"{0}\".public.\"Tables\" SET \"Version\" = {1}", dbName == null ? null : dbName.Replace("\"", "\"\""), version);
-            using (var connection = new NpgsqlConnection(DbConnectionStringBuilder.GetConnectionString(connectStr)))
+            string cmdText = string.Format("UPDATE \"{0}\".public.\"Tables\" SET \"Version\" = @version", dbName == null ? null : dbName.Replace("\"", "\"\""));
+            using (var connection = new NpgsqlConnection(DbConnectionStringBuilder.GetConnectionString(string.Format("{0};Database={1}", connectStr, dbName))))
             {
                 connection.Open();
                 using (var command = new NpgsqlCommand(cmdText, connection)) 
                 {
+                    command.Parameters.AddWithValue("version", NpgsqlDbType.Unknown, version);
                     command.ExecuteNonQuery();
                 }
                 connection.Close();

@@ -11,7 +11,7 @@ namespace DatabaseWorker
     {
         private static NpgsqlConnection _connection;
 
-        private static string QuoteIdentifier(string identifier)
+        internal static string QuoteIdentifier(string identifier)
         {
             return "\"" + identifier.Replace("\"", "\"\"") + "\"";
         }
@@ -113,9 +113,9 @@ namespace DatabaseWorker
                     var columnHeaderRows = (from column in GetPrimaryKeyInfoRows(t) where column[0].ToString() != pk select column[0].ToString()).ToList();
 
                     // Quoting table and column names keeps mixed-case or reserved names intact and
-                    // doubles embedded quotes. The pk filter is quoted the same way, so an empty
-                    // pk becomes an empty quoted identifier in the SQL.
-                    using (var da = new NpgsqlDataAdapter(string.Format("SELECT {0} FROM {1} where not {2} = ''", string.Join(", ", columnHeaderRows.Select(QuoteIdentifier)), QuoteIdentifier(t), QuoteIdentifier(pk)), _connection))
+                    // doubles embedded quotes. The pk filter is quoted the same way and compared as
+                    // text; a table without a primary key is read without it.
+                    using (var da = new NpgsqlDataAdapter(string.Format(pk == "" ? "SELECT {0} FROM {1}" : "SELECT {0} FROM {1} where not {2}::text = ''", string.Join(", ", columnHeaderRows.Select(QuoteIdentifier)), QuoteIdentifier(t), QuoteIdentifier(pk)), _connection))
                     {
                         var items = new List<List<string>>();
                         var table = new DataTable();

@@ -86,7 +86,7 @@ namespace DatabaseWorker
             var query = string.Format("DELETE FROM {0}", tableName);
 
             query = filterFields.Aggregate(
-                query,
+                filterFields.Count > 0 ? query + " WHERE" : query,
                 (current, field) =>
                 current + (string.Format(" {0} {1}{2} {3}", filterLogicOperations[field], field, filterConditions[field], filterValues[field]))).Trim();
             return query;

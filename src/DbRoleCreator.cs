@@ -29,14 +29,14 @@ namespace DatabaseWorker
                 {
                     string cmdText =
                         string.Format (
-                            "CREATE GROUP {0} NOLOGIN;", groupName);
+                            "CREATE GROUP {0} NOLOGIN;", DbParser.QuoteIdentifier(groupName));
                     using (var groupCmd = new NpgsqlCommand(cmdText, _dbConnection))
                         groupCmd.ExecuteNonQuery();
 
                     string tablesStr = 
-                        schema != "" ? $"ALL TABLES IN SCHEMA {schema}" : string.Join(", ", tables);
+                        schema != "" ? $"ALL TABLES IN SCHEMA {DbParser.QuoteIdentifier(schema)}" : string.Join(", ", tables.Select(DbParser.QuoteIdentifier));
                     cmdText =
-                        $"GRANT SELECT, INSERT, UPDATE, DELETE ON {tablesStr} TO {groupName};";
+                        $"GRANT SELECT, INSERT, UPDATE, DELETE ON {tablesStr} TO {DbParser.QuoteIdentifier(groupName)};";
                     using (var groupCmd = new NpgsqlCommand(cmdText, _dbConnection))
                         groupCmd.ExecuteNonQuery();
                 }
@@ -60,7 +60,7 @@ namespace DatabaseWorker
                 try
                 {
                     string cmdText =
-                        string.Format("CREATE ROLE {0} LOGIN ENCRYPTED PASSWORD '{1}';", roleName,
+                        string.Format("CREATE ROLE {0} LOGIN ENCRYPTED PASSWORD '{1}';", DbParser.QuoteIdentifier(roleName),
                             (password ?? "").Replace("'", "''"));
 
                     dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
@@ -89,7 +89,7 @@ namespace DatabaseWorker
                 try
                 {
                     string cmdText = 
-                        string.Format("ALTER ROLE {0} ENCRYPTED PASSWORD '{1}';", roleName,
+                        string.Format("ALTER ROLE {0} ENCRYPTED PASSWORD '{1}';", DbParser.QuoteIdentifier(roleName),
                             (newPassword ?? "").Replace("'", "''"));
                     dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
                 }
@@ -118,12 +118,12 @@ namespace DatabaseWorker
                 {
                     string cmdText = 
                         string.Format(@"GRANT SELECT, INSERT, UPDATE, DELETE ON ALL
-                            TABLES IN SCHEMA {0} TO {1};", schema, roleName);
+                            TABLES IN SCHEMA {0} TO {1};", DbParser.QuoteIdentifier(schema), DbParser.QuoteIdentifier(roleName));
                     dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
 
                     cmdText = 
                         string.Format(@"GRANT EXECUTE ON ALL
-                            FUNCTIONS IN SCHEMA {0} TO {1};", schema, roleName);
+                            FUNCTIONS IN SCHEMA {0} TO {1};", DbParser.QuoteIdentifier(schema), DbParser.QuoteIdentifier(roleName));
                     dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
                 }
                 catch (NpgsqlException ex)
@@ -151,19 +151,20 @@ namespace DatabaseWorker
                 {
                     System.Data.DataTable tblResult = new DataTable();
                     result = db.ExecuteQuery("SELECT pg_class.relname AS name " +
-                                             "FROM pg_catalog.pg_class;", out tblResult);
+                                             "FROM pg_catalog.pg_class WHERE pg_class.relkind = 'S' AND pg_catalog.pg_table_is_visible(pg_class.oid);", out tblResult);
                     if (result.Code == "00000")
                     {
-                        string tablesToGrant = string.Join(", ", tables);
+                        string tablesToGrant = string.Join(", ", tables.Select(DbParser.QuoteIdentifier));
                         var tablesInDb = tblResult.Rows.Cast<DataRow>().
-                            Select(row => row.ItemArray[0].ToString()).ToList();
+                            Select(row => DbParser.QuoteIdentifier(row.ItemArray[0].ToString())).ToList();
                         string tablesStr = string.Join(", ", tablesInDb);
                         result = db.ExecuteNonQuery(
                             string.Format(@"GRANT SELECT, INSERT, UPDATE, DELETE
-                            ON TABLE {0} TO {1};", tablesToGrant, roleName));
-                        result = db.ExecuteNonQuery(
+                            ON TABLE {0} TO {1};", tablesToGrant, DbParser.QuoteIdentifier(roleName)));
+                        if (result.Code == "00000" && tablesInDb.Count > 0)
+                            result = db.ExecuteNonQuery(
                             string.Format(@"GRANT USAGE, SELECT, UPDATE ON SEQUENCE {0} TO {1};",
-                                tablesStr, roleName));
+                                tablesStr, DbParser.QuoteIdentifier(roleName)));
                     }
                 }
                 catch (NpgsqlException ex)
@@ -195,7 +196,7 @@ namespace DatabaseWorker
 
                     dbQueryResult = DbQueryExecutor.ExecuteNonQuery(
                         string.Format(@"GRANT {0} ON {1} {2} TO {3};",
-                            new object[] { permissionsStr, typeObject, objectNamesStr, roleName }), _dbConnection);
+                            new object[] { permissionsStr, typeObject, objectNamesStr, DbParser.QuoteIdentifier(roleName) }), _dbConnection);
                 }
                 catch (NpgsqlException ex)
                 {
@@ -217,9 +218,9 @@ namespace DatabaseWorker
             {
                 try
                 {
-                    string tablesStr = String.Format("all tables in schema {0}", schema);
+                    string tablesStr = String.Format("all tables in schema {0}", DbParser.QuoteIdentifier(schema));
                     result = DbQueryExecutor.ExecuteNonQuery(
-                        String.Format("revoke all privileges on {0} from {1};", tablesStr, roleName),
+                        String.Format("revoke all privileges on {0} from {1};", tablesStr, DbParser.QuoteIdentifier(roleName)),
                         _dbConnection);
                 }
                 catch (NpgsqlException ex)
@@ -241,11 +242,11 @@ namespace DatabaseWorker
             {
                 try
                 {
-                    string tablesToRevoke = string.Join(", ", tables);
+                    string tablesToRevoke = string.Join(", ", tables.Select(DbParser.QuoteIdentifier));
 
                     result = DbQueryExecutor.ExecuteNonQuery(
                         string.Format(@"REVOKE SELECT, INSERT, UPDATE, DELETE
-                        ON TABLE {0} FROM {1};", tablesToRevoke, roleName), _dbConnection);
+                        ON TABLE {0} FROM {1};", tablesToRevoke, DbParser.QuoteIdentifier(roleName)), _dbConnection);
                 }
                 catch (NpgsqlException ex)
                 {
@@ -275,7 +276,7 @@ namespace DatabaseWorker
 
                     result = DbQueryExecutor.ExecuteNonQuery(
                         string.Format(@"REVOKE {0} ON {1} {2} FROM {3};",
-                            new object[] { permissionsStr, typeObject, objectNamesStr, roleName }), _dbConnection);
+                            new object[] { permissionsStr, typeObject, objectNamesStr, DbParser.QuoteIdentifier(roleName) }), _dbConnection);
                 }
                 catch (NpgsqlException ex)
                 {
@@ -306,13 +307,15 @@ namespace DatabaseWorker
                         {
                             string str0 = row.ItemArray[0].ToString();
                             result = q.ExecuteNonQuery(
-                                String.Format("revoke {0} from {1}", str0, roleName));
+                                String.Format("revoke {0} from {1}", DbParser.QuoteIdentifier(str0), DbParser.QuoteIdentifier(roleName)));
+                            if (result.Code != "00000")
+                                break;
                         }
 
                         if (result.Code == "00000")
                         {
                             result = q.ExecuteNonQuery(
-                                String.Format("drop role {0}", roleName));
+                                String.Format("drop role {0}", DbParser.QuoteIdentifier(roleName)));
                         }
                     }
                 }
@@ -338,9 +341,9 @@ namespace DatabaseWorker
                 try
                 {
                     var db = new DbQueryExecutor();
-                    db.ConnectToDb(connectStr);
+                    result = db.ConnectToDb(connectStr);
                     System.Data.DataTable tblTablesNames;
-                    db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
+                    result = db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
 
                     foreach (System.Data.DataRow row in tblTablesNames.Rows)
                     {

@@ -32,7 +32,7 @@ namespace DatabaseWorker
                 tablesList.Add(table);
             }
 
-            foreach (var directory in Directory.GetDirectories(path))
+            foreach (var directory in Directory.GetDirectories(path, arhivePath))
             {
                 Directory.Delete(directory, true);
             }

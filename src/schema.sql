@@ -1,6 +1,5 @@
 -- The tables that the jobs read and that nothing in the library creates.
 -- Load it into the working database: psql -f src/schema.sql
--- Every key is text: GetDataFromDb compares each table's primary key with ''.
 CREATE TABLE IF NOT EXISTS userfacl (usrname text PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS databasename (usrname text PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS db_version (db_version text PRIMARY KEY);

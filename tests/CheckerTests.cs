@@ -37,7 +37,7 @@ namespace DatabaseWorker.Tests
             Server.Scalar(template, "INSERT INTO \"Tables\" VALUES ('t', 1)");
             string name = Server.UniqueName("db");
             var document = new XmlDocument();
-            document.LoadXml(string.Format("<database template=\"7\" options=\"TEMPLATE = {0}\"/>", Server.Database(template)));
+            document.LoadXml(string.Format("<database template=\"7\" options=\"TEMPLATE = {0}\" limit=\"CONNECTION LIMIT = 5\"/>", Server.Database(template)));
 
             Assert.Equal("00000", new DbCreator().CreateDatabase(Server.With("postgres"), name, Server.User, document.DocumentElement).Code);
             document.DocumentElement.SetAttribute("template", "9");
@@ -45,6 +45,7 @@ namespace DatabaseWorker.Tests
 
             Assert.Equal(7, Server.Scalar(Server.With(name), "SELECT \"Version\" FROM \"Tables\""));
             Assert.Equal(Server.User, Server.Scalar(Server.List, string.Format("SELECT pg_get_userbyid(datdba)::text FROM pg_database WHERE datname = '{0}'", name)));
+            Assert.Equal(5, Server.Scalar(Server.List, string.Format("SELECT datconnlimit FROM pg_database WHERE datname = '{0}'", name)));
         }
 
         [Fact]
@@ -61,26 +62,36 @@ namespace DatabaseWorker.Tests
                 { "person", new List<List<string>> { new List<string> { "1" } } },
             };
             string folder = Package("1", tables, "", rows);
+            string kept = Directory.CreateDirectory(Path.Combine(folder, "kept")).FullName;
 
             Assert.Equal("00000", new DbChecker().CheckDatabase(list, Server.Database(list), Server.User, folder).Code);
 
             Assert.Equal("O'Hare", Server.Scalar(list, "SELECT name FROM city"));
             Assert.Equal(1, Server.Scalar(list, "SELECT city_id FROM person"));
             Assert.Equal("fu", Server.Scalar(list, "SELECT string_agg(contype::text, '' ORDER BY contype) FROM pg_constraint WHERE contype IN ('f', 'u') AND connamespace = 'public'::regnamespace"));
-            Assert.Empty(Directory.GetDirectories(folder));
+            Assert.Equal(new[] { kept }, Directory.GetDirectories(folder));
+
+            // The tables now exist: each is checked against its description.
+            string city = "<Table name=\"city\">" + string.Format(Column, "id", "int4", "", "false", "true") + string.Format(Column, "name", "varchar", "{0}", "true", "false") + "</Table>";
+            Assert.Equal("00000", new DbChecker().CheckDatabase(list, Server.Database(list), Server.User, Package("1", string.Format(city, 50), "", new Hashtable())).Code);
+            Assert.Equal("1", new DbChecker().CheckDatabase(list, Server.Database(list), Server.User, Package("1", string.Format(city, 60), "", new Hashtable())).Code);
         }
 
         [Fact]
         public void CheckDatabaseWithANewerPackageRunsItsQueriesAndSetsTheVersion()
         {
-            string list = Server.NewDatabase(Server.Database(Server.List));
-            Server.Scalar(list, "INSERT INTO db_version VALUES ('1'); INSERT INTO \"Tables\" VALUES ('t', 1)");
+            // The named database is not the connection list's own.
+            string target = Server.NewDatabase(Server.Database(Server.List));
+            Server.Scalar(target, "INSERT INTO db_version VALUES ('1'); INSERT INTO \"Tables\" VALUES ('t', 1)");
+            string failing = Package("2", "", "INSERT INTO missing VALUES (1)", new Hashtable());
             string folder = Package("2", "", "CREATE TABLE added (a text);\nINSERT INTO added VALUES ('x')", new Hashtable());
 
-            Assert.Equal("00000", new DbChecker().CheckDatabase(list, Server.Database(list), Server.User, folder).Code);
+            Assert.Equal("42P01", new DbChecker().CheckDatabase(Server.List, Server.Database(target), Server.User, failing).Code);
+            Assert.Equal(1, Server.Scalar(target, "SELECT \"Version\" FROM \"Tables\""));
+            Assert.Equal("00000", new DbChecker().CheckDatabase(Server.List, Server.Database(target), Server.User, folder).Code);
 
-            Assert.Equal("x", Server.Scalar(list, "SELECT a FROM added"));
-            Assert.Equal(2, Server.Scalar(list, "SELECT \"Version\" FROM \"Tables\""));
+            Assert.Equal("x", Server.Scalar(target, "SELECT a FROM added"));
+            Assert.Equal(2, Server.Scalar(target, "SELECT \"Version\" FROM \"Tables\""));
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace DatabaseWorker.Tests
         [Fact]
         public void CreateRoleLogsInAndChangePasswordTakesTheNewPassword()
         {
-            string role = Server.UniqueName("role");
+            string role = Server.UniqueName("Role");
 
             Assert.Equal("00000", DbRoleCreator.CreateRole(Server.List, role, "first'pw").Code);
             Assert.Equal(role, Server.Scalar(Server.With(user: role, password: "first'pw"), "SELECT current_user"));
@@ -27,8 +27,8 @@ namespace DatabaseWorker.Tests
         {
             string list = Server.NewDatabase();
             Server.Scalar(list, "CREATE TABLE t (a text)");
-            string schemaGroup = Server.UniqueName("group");
-            string tableGroup = Server.UniqueName("group");
+            string schemaGroup = Server.UniqueName("Group");
+            string tableGroup = Server.UniqueName("Group");
 
             Assert.Equal("00000", DbRoleCreator.CreateGroup(list, schemaGroup, "public", null).Code);
             Assert.Equal("00000", DbRoleCreator.CreateGroup(list, tableGroup, "", new List<string> { "t" }).Code);
@@ -41,9 +41,9 @@ namespace DatabaseWorker.Tests
         public void GrantAndRevokeInEachForm()
         {
             string list = Server.NewDatabase();
-            Server.Scalar(list, "CREATE TABLE t (a text)");
-            string role = Server.UniqueName("role");
-            Server.Scalar(list, "CREATE ROLE " + role);
+            Server.Scalar(list, "CREATE TABLE t (id serial, a text)");
+            string role = Server.UniqueName("Role");
+            Server.Scalar(list, "CREATE ROLE \"" + role + "\"");
             var tables = new List<string> { "t" };
             var select = new List<string> { "SELECT" };
 
@@ -57,10 +57,9 @@ namespace DatabaseWorker.Tests
             Assert.Equal("00000", DbRoleCreator.RevokePermissions(list, role, tables).Code);
             Assert.False(CanSelect(list, role, "t"));
 
-            // The table grant runs; the sequence grant that follows names every relation of
-            // pg_class (given SQL), and the server refuses it.
-            Assert.NotEqual("00000", DbRoleCreator.GrantPermissions(list, role, tables).Code);
+            Assert.Equal("00000", DbRoleCreator.GrantPermissions(list, role, tables).Code);
             Assert.True(CanSelect(list, role, "t"));
+            Assert.True((bool)Server.Scalar(list, string.Format("SELECT has_sequence_privilege('{0}', 't_id_seq', 'USAGE')", role)));
             Assert.Equal("00000", DbRoleCreator.RevokePermissions(list, role, "TABLE", tables, select).Code);
             Assert.False(CanSelect(list, role, "t"));
         }
@@ -68,9 +67,9 @@ namespace DatabaseWorker.Tests
         [Fact]
         public void DropRoleLeavesTheGroupsThatUserfaclListsAndDrops()
         {
-            string group = Server.UniqueName("group");
-            string role = Server.UniqueName("role");
-            Server.Scalar(Server.List, string.Format("CREATE ROLE {0}; CREATE ROLE {1} IN ROLE {0}; INSERT INTO userfacl VALUES ('{0}')", group, role));
+            string group = Server.UniqueName("Group");
+            string role = Server.UniqueName("Role");
+            Server.Scalar(Server.List, string.Format("CREATE ROLE \"{0}\"; CREATE ROLE \"{1}\" IN ROLE \"{0}\"; INSERT INTO userfacl VALUES ('{0}')", group, role));
 
             Assert.Equal("00000", DbRoleCreator.DropRole(Server.List, role).Code);
             Assert.Equal(0L, Server.Scalar(Server.List, string.Format("SELECT count(*) FROM pg_roles WHERE rolname = '{0}'", role)));
@@ -87,6 +86,7 @@ namespace DatabaseWorker.Tests
             List<string> users;
             Assert.Equal("00000", DbRoleCreator.GetUserList(Server.List, out users).Code);
             Assert.Contains(user, users);
+            Assert.Equal("28P01", DbRoleCreator.GetUserList(Server.With(password: "wrong"), out users).Code);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace DatabaseWorker.Tests
         {
             string list = Server.NewDatabase();
 
-            Run(list, new DbTable("notes CONSTRAINT\ntext|varchar|20|true|false"));
+            Run(list, new DbTable("notes CONSTRAINT\ntext|varchar|20|true|false\nn|int4||true|false"));
 
             Assert.Null(ConstraintTypes(list, "notes"));
         }
@@ -65,6 +65,7 @@ namespace DatabaseWorker.Tests
                 + "<xs:sequence><xs:element name=\"UniqueKey\" value=\"city_id\" refername=\"city\" referattr=\"id\" ondelete=\"CASCADE\" onupdate=\"NO ACTION\"/></xs:sequence></Таблица>"
                 + "</Логическая_структура></Структура_данных></Модель>";
             Server.WriteZip(Path.Combine(folder, "model.arh"), ("model.ldm", Encoding.UTF8.GetBytes(model)));
+            string kept = Directory.CreateDirectory(Path.Combine(folder, "kept")).FullName;
 
             List<DbTable> tables = DbTableWorker.GetTablesFromDb(folder);
 
@@ -72,7 +73,7 @@ namespace DatabaseWorker.Tests
             Assert.Equal(new[] { "id serial not null", "name varchar(50)" }, tables[0].Attributes.Select(attribute => attribute.ToString()));
             Assert.Equal("\t\t\tCONSTRAINT key0 UNIQUE(name)", tables[0].Constraints.Single());
             Assert.Equal("\t\t\tFOREIGN KEY(city_id) REFERENCES city(id) ON DELETE CASCADE ON UPDATE NO ACTION", tables[1].Constraints.Single());
-            Assert.Empty(Directory.GetDirectories(folder));
+            Assert.Equal(new[] { kept }, Directory.GetDirectories(folder));
         }
 
         [Fact]
@@ -88,7 +89,7 @@ namespace DatabaseWorker.Tests
             Server.Scalar(list, DbQueryBuilder.UpdateQuery("items", new List<string> { "note" }, new Hashtable { { "note", "'z'" } },
                 new List<string> { "code" }, new Hashtable { { "code", " =" } }, new Hashtable { { "code", "'c'" } }, new Hashtable { { "code", "" } }));
             Server.Scalar(list, DbQueryBuilder.DeleteQuery("items", new List<string> { "code" },
-                new Hashtable { { "code", " =" } }, new Hashtable { { "code", "'d'" } }, new Hashtable { { "code", "WHERE" } }));
+                new Hashtable { { "code", " =" } }, new Hashtable { { "code", "'d'" } }, new Hashtable { { "code", "" } }));
 
             Assert.Equal("a'b=none;c=z", Server.Scalar(list, "SELECT string_agg(code || '=' || note, ';' ORDER BY code) FROM items"));
         }
