@@ -104,15 +104,10 @@ namespace DatabaseWorker
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SetDbVersion(string dbName, string version, string connectStr)
         {
-            string cmdText = string.Format("UPDATE \"{0}\".public.\"Tables\" SET \"Version\" = @version", dbName == null ? null : dbName.Replace("\"", "\"\""));
             using (var connection = new NpgsqlConnection(DbConnectionStringBuilder.GetConnectionString(string.Format("{0};Database={1}", connectStr, dbName))))
             {
                 connection.Open();
-                using (var command = new NpgsqlCommand(cmdText, connection)) 
-                {
-                    command.Parameters.AddWithValue("version", NpgsqlDbType.Unknown, version);
-                    command.ExecuteNonQuery();
-                }
+                SetDbVersion(dbName, version, connection);
                 connection.Close();
             }
         }
