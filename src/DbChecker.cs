@@ -284,16 +284,19 @@ namespace DatabaseWorker
             {
                 queryResult.SetFields(nex.Code, nex.Message, "DB error", nex.Detail, nex.ErrorSql);
             }
-            DbConnectionFactory.CloseConnection(connect);
+            finally
+            {
+                DbConnectionFactory.CloseConnection(connect);
+            }
             return queryResult;
         }
 
         /// <summary>
-        /// Connects to the database and runs every query of the update file
+        /// Connects to the database and runs the queries of the update file until one fails
         /// </summary>
         /// <param name="String connectString"> working db connection string </param>
         /// <param name="string queryFile"> file with the queries separated by ';'</param>
-        /// <returns> result of the last query </returns>
+        /// <returns> result of the last query, or of the first that failed </returns>
         public DbQueryResult UpdateDbStructure(string connectString, string queryFile) // throws NpgsqlException
         {
             DbQueryExecutor queryExecutor = new DbQueryExecutor();
@@ -306,6 +309,8 @@ namespace DatabaseWorker
             {
                 string query = queries[i];
                 queryResult = queryExecutor.ExecuteNonQuery(query.Trim('\r', '\n'));
+                if (queryResult.Code != CodeType.COMMON.SUCCESS)
+                    break;
             }
             queryExecutor.CloseConnection();
             return queryResult;

@@ -124,7 +124,8 @@ namespace DatabaseWorker
                     cmdText = 
                         string.Format(@"GRANT EXECUTE ON ALL
                             FUNCTIONS IN SCHEMA {0} TO {1};", DbParser.QuoteIdentifier(schema), DbParser.QuoteIdentifier(roleName));
-                    dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
+                    if (dbQueryResult.Code == "00000")
+                        dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
                 }
                 catch (NpgsqlException ex)
                 {

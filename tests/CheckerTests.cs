@@ -95,11 +95,11 @@ namespace DatabaseWorker.Tests
         }
 
         [Fact]
-        public void UpdateDbStructureRunsTheQueriesAndAnswersTheLastCode()
+        public void UpdateDbStructureRunsTheQueriesAndStopsAtTheFirstFailure()
         {
             string list = Server.NewDatabase();
             string file = Path.Combine(Server.NewFolder(), "update.sql");
-            File.WriteAllText(file, "CREATE TABLE u (a text);\nINSERT INTO missing VALUES (1)");
+            File.WriteAllText(file, "CREATE TABLE u (a text);\nINSERT INTO missing VALUES (1);\nINSERT INTO u VALUES ('x')");
 
             Assert.Equal("42P01", new DbChecker().UpdateDbStructure(list, file).Code);
             Assert.Equal(0L, Server.Scalar(list, "SELECT count(*) FROM u"));
