@@ -343,8 +343,9 @@ namespace DatabaseWorker
                 {
                     var db = new DbQueryExecutor();
                     result = db.ConnectToDb(connectStr);
-                    System.Data.DataTable tblTablesNames;
-                    result = db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
+                    System.Data.DataTable tblTablesNames = new DataTable();
+                    if (result.Code == "00000")
+                        result = db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
 
                     foreach (System.Data.DataRow row in tblTablesNames.Rows)
                     {
