@@ -21,9 +21,9 @@ namespace DatabaseWorker
 
     internal static class DbConnectionFactory
     {
-        public static DbQueryResult OpenConnection(object paramStr, out NpgsqlConnection connection)
+        public static DbQueryResult OpenConnection(string paramStr, out NpgsqlConnection connection)
         {
-            var connectionStr = DbConnectionStringBuilder.GetConnectionString((string)paramStr);
+            var connectionStr = DbConnectionStringBuilder.GetConnectionString(paramStr);
             var dbQueryResult = new DbQueryResult();
 
             connection = new NpgsqlConnection(connectionStr);
@@ -40,9 +40,9 @@ namespace DatabaseWorker
             return dbQueryResult;
         }
 
-        public static void CloseConnection(object connection)
+        public static void CloseConnection(NpgsqlConnection connection)
         {
-            ((System.Data.Common.DbConnection)connection).Close();
+            connection.Close();
         }
     }
 }

@@ -70,9 +70,9 @@ namespace DatabaseWorker
                         
                         /// Copy the version of all tables from the template attribute
                         /// to the created database.
-                        object dbTemplateName = (xmlElement.Attributes["template"].Value);
+                        string dbTemplateName = xmlElement.Attributes["template"].Value;
                         _connection.ChangeDatabase(dbName);
-                        SetDbVersion(paramsArray[0].ToString(), dbTemplateName.ToString(), _connection);
+                        SetDbVersion(dbName, dbTemplateName, _connection);
                     }
                 }
                 catch (NpgsqlException ex)
