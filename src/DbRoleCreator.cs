@@ -23,7 +23,7 @@ namespace DatabaseWorker
         {
             DbQueryResult dbQueryResult = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (dbQueryResult.Code == "00000")
+            if (dbQueryResult.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -55,7 +55,7 @@ namespace DatabaseWorker
         {
             DbQueryResult dbQueryResult =
                 DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
-            if (dbQueryResult.Code == "00000")
+            if (dbQueryResult.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -84,7 +84,7 @@ namespace DatabaseWorker
             DbQueryResult dbQueryResult =
                 DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (dbQueryResult.Code == "00000")
+            if (dbQueryResult.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -112,7 +112,7 @@ namespace DatabaseWorker
             DbQueryResult dbQueryResult =
                 DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (dbQueryResult.Code == "00000")
+            if (dbQueryResult.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -124,7 +124,7 @@ namespace DatabaseWorker
                     cmdText = 
                         string.Format(@"GRANT EXECUTE ON ALL
                             FUNCTIONS IN SCHEMA {0} TO {1};", DbParser.QuoteIdentifier(schema), DbParser.QuoteIdentifier(roleName));
-                    if (dbQueryResult.Code == "00000")
+                    if (dbQueryResult.Code == CodeType.COMMON.SUCCESS)
                         dbQueryResult = DbQueryExecutor.ExecuteNonQuery(cmdText, _dbConnection);
                 }
                 catch (NpgsqlException ex)
@@ -146,14 +146,14 @@ namespace DatabaseWorker
             var db = new DbQueryExecutor();
             DbQueryResult result = db.ConnectToDb(connectStr);
 
-            if (result.Code == "00000")
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
                     System.Data.DataTable tblResult = new DataTable();
                     result = db.ExecuteQuery("SELECT pg_class.relname AS name " +
                                              "FROM pg_catalog.pg_class WHERE pg_class.relkind = 'S' AND pg_catalog.pg_table_is_visible(pg_class.oid);", out tblResult);
-                    if (result.Code == "00000")
+                    if (result.Code == CodeType.COMMON.SUCCESS)
                     {
                         string tablesToGrant = string.Join(", ", tables.Select(DbParser.QuoteIdentifier));
                         var tablesInDb = tblResult.Rows.Cast<DataRow>().
@@ -162,7 +162,7 @@ namespace DatabaseWorker
                         result = db.ExecuteNonQuery(
                             string.Format(@"GRANT SELECT, INSERT, UPDATE, DELETE
                             ON TABLE {0} TO {1};", tablesToGrant, DbParser.QuoteIdentifier(roleName)));
-                        if (result.Code == "00000" && tablesInDb.Count > 0)
+                        if (result.Code == CodeType.COMMON.SUCCESS && tablesInDb.Count > 0)
                             result = db.ExecuteNonQuery(
                             string.Format(@"GRANT USAGE, SELECT, UPDATE ON SEQUENCE {0} TO {1};",
                                 tablesStr, DbParser.QuoteIdentifier(roleName)));
@@ -188,7 +188,7 @@ namespace DatabaseWorker
             DbQueryResult dbQueryResult = 
                 DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (dbQueryResult.Code == "00000")
+            if (dbQueryResult.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -215,7 +215,7 @@ namespace DatabaseWorker
         {
             DbQueryResult result = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (result.Code == "00000")
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -239,7 +239,7 @@ namespace DatabaseWorker
         {
             DbQueryResult result = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (result.Code == "00000")
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -268,7 +268,7 @@ namespace DatabaseWorker
         {
             DbQueryResult result = DbConnectionFactory.OpenConnection(connectStr, out _dbConnection);
 
-            if (result.Code == "00000")
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
@@ -295,25 +295,25 @@ namespace DatabaseWorker
             var q = new DbQueryExecutor();
             DbQueryResult result = q.ConnectToDb(connectStr);
 
-            if (result.Code == "00000")
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
                     DataTable dt = new DataTable();
                     result = q.ExecuteQuery("select userfacl.usrname from userfacl", out dt);
 
-                    if (result.Code == "00000")
+                    if (result.Code == CodeType.COMMON.SUCCESS)
                     {
                         foreach (DataRow row in dt.Rows)
                         {
                             string str0 = row.ItemArray[0].ToString();
                             result = q.ExecuteNonQuery(
                                 String.Format("revoke {0} from {1}", DbParser.QuoteIdentifier(str0), DbParser.QuoteIdentifier(roleName)));
-                            if (result.Code != "00000")
+                            if (result.Code != CodeType.COMMON.SUCCESS)
                                 break;
                         }
 
-                        if (result.Code == "00000")
+                        if (result.Code == CodeType.COMMON.SUCCESS)
                         {
                             result = q.ExecuteNonQuery(
                                 String.Format("drop role {0}", DbParser.QuoteIdentifier(roleName)));
@@ -337,14 +337,14 @@ namespace DatabaseWorker
 
             users = new List<string>();
 
-            if (result.Code == "00000")
+            if (result.Code == CodeType.COMMON.SUCCESS)
             {
                 try
                 {
                     var db = new DbQueryExecutor();
                     result = db.ConnectToDb(connectStr);
                     System.Data.DataTable tblTablesNames = new DataTable();
-                    if (result.Code == "00000")
+                    if (result.Code == CodeType.COMMON.SUCCESS)
                         result = db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
 
                     foreach (System.Data.DataRow row in tblTablesNames.Rows)
