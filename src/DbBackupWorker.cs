@@ -32,27 +32,27 @@ namespace DatabaseWorker
         /// The content of the file is created on the fly and stored temporarily.
         /// It will be later deleted after execution.
         /// </summary>
-        /// <param name="part0"></param>
-        /// <param name="part1"></param>
-        /// <param name="part2"></param>
-        /// <param name="part3"></param>
-        /// <param name="part4"></param>
+        /// <param name="username"></param>
+        /// <param name="password"></param>
+        /// <param name="host"></param>
+        /// <param name="port"></param>
+        /// <param name="dbName"></param>
         /// <param name="path"></param>
         /// <param name="cmdScript"></param>
         /// <returns></returns>
-        private static DbQueryResult ExecCmdScript(string part0, string part1, string part2, string part3, string part4, string path, string cmdScript)
+        private static DbQueryResult ExecCmdScript(string username, string password, string host, string port, string dbName, string path, string cmdScript)
         {
             DbQueryResult resp = new DbQueryResult();
             try
             {
                 var modeMap = new Dictionary<string, string>
                 {
-                    {"port", part3},
-                    {"dbName", part4},
+                    {"port", port},
+                    {"dbName", dbName},
                     {"path", path},
-                    {"username", part0},
-                    {"host", part2},
-                    {"password", part1},
+                    {"username", username},
+                    {"host", host},
+                    {"password", password},
                 };
 
                 var scriptFile = Directory.GetCurrentDirectory() + "\\backup_dbname_mode.cmd";
