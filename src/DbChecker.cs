@@ -124,16 +124,16 @@ namespace DatabaseWorker
         /// Reads all table columns names, types, nullable, and max length from the database
         /// Compares them to the table's attributes and reports the first mismatch or the missing columns
         /// </summary>
-        /// <param name="DbTable o"> object of table to get it's parameters </param>
+        /// <param name="DbTable table"> object of table to get it's parameters </param>
         /// <returns> query result </returns>
-        private DbQueryResult CheckTable(DbTable o)
+        private DbQueryResult CheckTable(DbTable table)
         {
             DbQueryResult queryResult = new DbQueryResult();
             try
             {
                 using (NpgsqlCommand cmd = new NpgsqlCommand("select column_name, is_nullable, udt_name, character_maximum_length, null, numeric_precision " +
                     "from information_schema.columns where table_schema = current_schema() and table_name = @tableName", connect)
-                    { Parameters = { new NpgsqlParameter("tableName", o.Name) } })
+                    { Parameters = { new NpgsqlParameter("tableName", table.Name) } })
                 using (NpgsqlDataReader reader = cmd.ExecuteReader())
                 {
                     List<string> attrInDb = new List<string>();
@@ -152,7 +152,7 @@ namespace DatabaseWorker
                         {
                             paramStr[3] = paramStr[5];
                         }
-                        DbAttribute attribute = o.Attributes.Find(attr => attr.AttributeName == paramStr[0].ToString());
+                        DbAttribute attribute = table.Attributes.Find(attr => attr.AttributeName == paramStr[0].ToString());
                         if (attribute != null)
                         {
                             if (attribute.DataType == "nvarchar")
@@ -162,16 +162,16 @@ namespace DatabaseWorker
                             isValid = CompareAttribute(attribute, paramStr);
                             if (!isValid)
                             {
-                                queryResult.SetFields("1", string.Format("Table {0}, atribute {1}", o.Name, attribute.AttributeName), "Wrong attribute", "", "");
+                                queryResult.SetFields("1", string.Format("Table {0}, atribute {1}", table.Name, attribute.AttributeName), "Wrong attribute", "", "");
                             }
                         }
                     }
-                    if (attrInDb.Count != o.Attributes.Count & isValid)
+                    if (attrInDb.Count != table.Attributes.Count & isValid)
                     {
-                        List<string> missing = o.Attributes.Where(attr => attrInDb.IndexOf(attr.AttributeName) == -1)
+                        List<string> missing = table.Attributes.Where(attr => attrInDb.IndexOf(attr.AttributeName) == -1)
                             .Select(attr => attr.AttributeName).ToList();
                         queryResult.SetFields("Column", string.Format("table {0} with columns {1} {2}",
-                                         o.Name, missing.Count > 3 ? "amount " : missing.Count == 1 ? "amoun" : "a", string.Join("; ", missing)),
+                                         table.Name, missing.Count > 3 ? "amount " : missing.Count == 1 ? "amoun" : "a", string.Join("; ", missing)),
                                          "Column count Error", "", "");
                     }
                 }
