@@ -306,9 +306,9 @@ namespace DatabaseWorker
                     {
                         foreach (DataRow row in dt.Rows)
                         {
-                            string str0 = row.ItemArray[0].ToString();
+                            string groupName = row.ItemArray[0].ToString();
                             result = q.ExecuteNonQuery(
-                                String.Format("revoke {0} from {1}", DbParser.QuoteIdentifier(str0), DbParser.QuoteIdentifier(roleName)));
+                                String.Format("revoke {0} from {1}", DbParser.QuoteIdentifier(groupName), DbParser.QuoteIdentifier(roleName)));
                             if (result.Code != CodeType.COMMON.SUCCESS)
                                 break;
                         }
@@ -343,14 +343,13 @@ namespace DatabaseWorker
                 {
                     var db = new DbQueryExecutor();
                     result = db.ConnectToDb(connectStr);
-                    System.Data.DataTable tblTablesNames = new DataTable();
+                    System.Data.DataTable tblUsers = new DataTable();
                     if (result.Code == CodeType.COMMON.SUCCESS)
-                        result = db.ExecuteQuery("select usrname from databasename;", out tblTablesNames);
+                        result = db.ExecuteQuery("select usrname from databasename;", out tblUsers);
 
-                    foreach (System.Data.DataRow row in tblTablesNames.Rows)
+                    foreach (System.Data.DataRow row in tblUsers.Rows)
                     {
-                        string s = row.ItemArray[0].ToString();
-                        users.Add(s);
+                        users.Add(row.ItemArray[0].ToString());
                     }
 
                     db.CloseConnection();
