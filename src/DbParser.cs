@@ -20,7 +20,7 @@ namespace DatabaseWorker
         /// Returns one seven-value row per key column of the named table, ordered by constraint
         /// type. Column 3 holds the referenced table for foreign keys and is never DBNull.
         /// </summary>
-        private static List<object[]> GetPrimaryKeyInfoRows(object s)
+        private static List<object[]> GetPrimaryKeyInfoRows(string tableName)
         {
             var paramRows = new List<object[]>();
 
@@ -31,7 +31,7 @@ namespace DatabaseWorker
                 "select kcu.COLUMN_NAME,'',tc.CONSTRAINT_TYPE,'','',ccu.TABLE_NAME ,(SELECT pg_get_constraintdef(con.oid) FROM pg_catalog.pg_constraint con INNER JOIN pg_catalog.pg_class rel ON rel.oid = con.conrelid INNER JOIN pg_catalog.pg_namespace nsp ON nsp.oid = connamespace WHERE kcu.COLUMN_NAME || ' '::text = ANY (STRING_TO_ARRAY(SUBSTRING(pg_get_constraintdef(con.oid),POSITION('(' IN pg_get_constraintdef(con.oid)) +1 ,POSITION(')' IN pg_get_constraintdef(con.oid)) -POSITION('(' IN pg_get_constraintdef(con.oid))-1),', ')) AND ('FOREIGN KEY CONSTRAINT' = ANY (STRING_TO_ARRAY(pg_get_constraintdef(con.oid), ' ')) OR kcu.CONSTRAINT_NAME = (kcu.TABLE_NAME || '_pkey')) AND rel.relname = @tableName AND nsp.nspname = 'public' AND rel.relname = tc.table_name) from INFORMATION_SCHEMA.TABLE_CONSTRAINTS TC JOIN  INFORMATION_SCHEMA.KEY_COLUMN_USAGE kcu ON tc.CONSTRAINT_CATALOG = kcu.CONSTRAINT_CATALOG AND tc.CONSTRAINT_SCHEMA = kcu.CONSTRAINT_SCHEMA AND tc.CONSTRAINT_NAME = kcu.CONSTRAINT_NAME LEFT JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE ccu ON tc.constraint_name = ccu.constraint_name WHERE kcu.TABLE_NAME = @tableName and (tc.CONSTRAINT_TYPE = 'PRIMARY KEY' or tc.CONSTRAINT_TYPE = 'FOREIGN KEY') ORDER BY tc.CONSTRAINT_TYPE;",
                 _connection))
             {
-                command.Parameters.AddWithValue("tableName", s);
+                command.Parameters.AddWithValue("tableName", tableName);
 
                 using (var reader = command.ExecuteReader())
                 {
