@@ -150,7 +150,7 @@ namespace DatabaseWorker
             {
                 try
                 {
-                    System.Data.DataTable tblResult = new DataTable();
+                    DataTable tblResult;
                     result = db.ExecuteQuery("SELECT pg_class.relname AS name " +
                                              "FROM pg_catalog.pg_class WHERE pg_class.relkind = 'S' AND pg_catalog.pg_table_is_visible(pg_class.oid);", out tblResult);
                     if (result.Code == CodeType.COMMON.SUCCESS)
@@ -197,7 +197,7 @@ namespace DatabaseWorker
 
                     dbQueryResult = DbQueryExecutor.ExecuteNonQuery(
                         string.Format(@"GRANT {0} ON {1} {2} TO {3};",
-                            new object[] { permissionsStr, typeObject, objectNamesStr, DbParser.QuoteIdentifier(roleName) }), _dbConnection);
+                            permissionsStr, typeObject, objectNamesStr, DbParser.QuoteIdentifier(roleName)), _dbConnection);
                 }
                 catch (NpgsqlException ex)
                 {
@@ -277,7 +277,7 @@ namespace DatabaseWorker
 
                     result = DbQueryExecutor.ExecuteNonQuery(
                         string.Format(@"REVOKE {0} ON {1} {2} FROM {3};",
-                            new object[] { permissionsStr, typeObject, objectNamesStr, DbParser.QuoteIdentifier(roleName) }), _dbConnection);
+                            permissionsStr, typeObject, objectNamesStr, DbParser.QuoteIdentifier(roleName)), _dbConnection);
                 }
                 catch (NpgsqlException ex)
                 {
